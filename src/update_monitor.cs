@@ -59,7 +59,7 @@ internal static class UpdateMonitor
 
         public int Launch()
         {
-            string helper = Process.GetCurrentProcess().MainModule.FileName;
+            string helper = System.Reflection.Assembly.GetEntryAssembly().Location;
             var start = new ProcessStartInfo(helper, "watch \"" + requestPath + "\"");
             start.UseShellExecute = true;
             start.WindowStyle = ProcessWindowStyle.Hidden;
