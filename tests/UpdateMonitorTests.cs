@@ -150,11 +150,9 @@ public class UpdateMonitorTests : IDisposable
             catch (IOException) { return false; }
         });
 
-    private static int Run(params string[] args)
+    private int Run(params string[] args)
     {
-        var info = new ProcessStartInfo("mono") { ArgumentList = { Helper } };
-        foreach (string arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
+        var process = Start("mono", [Helper, .. args]);
         process.WaitForExit();
         return process.ExitCode;
     }
